@@ -586,9 +586,10 @@ namespace pellenix.system.webservice.service
 
         public void Cancel()
         {
-            // This only sets a flag. The worker loop notices it on its next pass and does the
-            // cleanup there.
+            // This sets a flag and tells listeners. The worker loop notices the flag on its next
+            // pass and does the cleanup there.
             IsCancelling = true;
+            OnUploadCanceling();
         }
         #endregion
         //------------------------------------------------------------------------
