@@ -36,10 +36,7 @@ namespace pellenix.system.webservice.tests
         #region setup
         public UploadTests()
         {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = FreePort();
             m_stored = Path.Combine(m_folder, "stored");
             m_service = new UploadService(port, m_stored);
             m_service.Start();
@@ -56,6 +53,18 @@ namespace pellenix.system.webservice.tests
         {
             m_service.Stop();
             Directory.Delete(m_folder, true);
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on.
+        /// </summary>
+        internal static int FreePort()
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         private void Record(String line)

@@ -250,12 +250,15 @@ namespace pellenix.system.webservice.tunnel
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result))
                 {
-                    // The event can fire twice here, once with this error and again with the body
-                    // read below.
+                    // A status other than 200 completes the call with this error alone; the body
+                    // is not read.
                     if (response.StatusCode != HttpStatusCode.OK)
+                    {
                         this.OnServiceCallCompleted(null,
                             new WebException(response.StatusDescription, WebExceptionStatus.UnknownError),
                             state);
+                        return;
+                    }
 
                     using (Stream responseStream = response.GetResponseStream())
                     using (StreamReader reader = new StreamReader(responseStream))

@@ -31,10 +31,9 @@ namespace pellenix.system.webservice.tunnel
 
         public static T DeserializeFromXml<T>(string xmlString)
         {
-            // Encodes as UTF-16 so the reader finds the encoding from the byte order mark.
-            Byte[] byteArray = Encoding.Unicode.GetBytes(xmlString);
-
-            using (MemoryStream ms = new MemoryStream(byteArray))
+            // Reads the string as text, so the encoding its declaration names (utf-8) does not
+            // switch the reader.
+            using (StringReader sr = new StringReader(xmlString))
             {
                 XmlSerializer ser = new XmlSerializer(typeof(T));
                 XmlReaderSettings settings = new XmlReaderSettings();
@@ -43,7 +42,7 @@ namespace pellenix.system.webservice.tunnel
                 settings.DtdProcessing = DtdProcessing.Prohibit;
                 settings.XmlResolver = null;
 
-                using (XmlReader reader = XmlReader.Create(ms, settings))
+                using (XmlReader reader = XmlReader.Create(sr, settings))
                 {
                     return (T)ser.Deserialize(reader);
                 }
