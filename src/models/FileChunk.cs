@@ -82,7 +82,6 @@ namespace pellenix.system.webservice.models
         /// </summary>
         public static void CreateChunks(FileWrapper file, int maxSize)
         {
-            file.Chunks.Clear();
             FileChunk previous = null;
             long offset = 0;
             while (offset < file.File.Length)
