@@ -172,7 +172,7 @@ namespace stubs
                     return id.ToString();
 
                 case "PUT /upload/block":
-                    upload = Find(query["requestID"]);
+                    upload = Find(long.Parse(query["requestID"]));
                     byte[] block = ReadBody(request);
                     if (int.Parse(query["numberFileBlock"]) != upload.NextBlock)
                     {
@@ -193,39 +193,42 @@ namespace stubs
                     return upload.Crc.GetCurrentHashAsUInt32().ToString();
 
                 case "PUT /upload/finalize":
-                    upload = Find(query["requestID"]);
+                    id = long.Parse(query["requestID"]);
+                    upload = Find(id);
                     if (upload.Data.Length != upload.FileSize || uint.Parse(query["fullCRC"]) != upload.Crc.GetCurrentHashAsUInt32())
                     {
                         throw new Exception(String.Format("The upload holds {0} of {1} bytes with CRC {2}; fullCRC is {3}.", upload.Data.Length, upload.FileSize, upload.Crc.GetCurrentHashAsUInt32(), query["fullCRC"]));
                     }
                     File.WriteAllBytes(Path.Combine(m_folder, upload.FileName), upload.Data.ToArray());
-                    m_uploads.Remove(long.Parse(query["requestID"]));
-                    m_finalized.Add(long.Parse(query["requestID"]));
-                    return query["requestID"];
+                    m_uploads.Remove(id);
+                    m_finalized.Add(id);
+                    return id.ToString();
 
                 case "DELETE /upload/cancel":
-                    Find(query["requestID"]);
-                    m_uploads.Remove(long.Parse(query["requestID"]));
-                    m_canceled.Enqueue(long.Parse(query["requestID"]));
-                    return query["requestID"];
+                    id = long.Parse(query["requestID"]);
+                    Find(id);
+                    m_uploads.Remove(id);
+                    m_canceled.Enqueue(id);
+                    return id.ToString();
 
                 case "PUT /queue":
-                    if (!m_finalized.Contains(long.Parse(query["webRequestId"])))
+                    id = long.Parse(query["webRequestId"]);
+                    if (!m_finalized.Contains(id))
                     {
-                        throw new Exception(String.Format("No finalized upload with request id {0}.", query["webRequestId"]));
+                        throw new Exception(String.Format("No finalized upload with request id {0}.", id));
                     }
-                    m_queued.Enqueue(long.Parse(query["webRequestId"]));
-                    return query["webRequestId"];
+                    m_queued.Enqueue(id);
+                    return id.ToString();
 
                 default:
                     throw new Exception(String.Format("No route for {0} {1}.", verb, request.Url.AbsolutePath));
             }
         }
 
-        private OpenUpload Find(String requestId)
+        private OpenUpload Find(long requestId)
         {
             OpenUpload upload;
-            if (!m_uploads.TryGetValue(long.Parse(requestId), out upload))
+            if (!m_uploads.TryGetValue(requestId, out upload))
             {
                 throw new Exception(String.Format("No open upload with request id {0}.", requestId));
             }
