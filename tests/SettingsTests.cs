@@ -6,7 +6,7 @@ using Xunit;
 namespace pellenix.system.webservice.tests
 {
     /// <summary>
-    /// Job 6, settings out of range, and job 9, the process-wide service addresses.
+    /// Settings out of range, and the process-wide service addresses.
     /// </summary>
     public class SettingsTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 namespace pellenix.system.webservice.tests
 {
     /// <summary>
-    /// Job 7, REST calls against an echo server on 127.0.0.1, and job 8, serialization.
+    /// REST calls against an echo server on 127.0.0.1, and serialization to XML and JSON.
     /// </summary>
     public class TunnelTests : IDisposable
     {

@@ -14,7 +14,7 @@ using Xunit;
 namespace pellenix.system.webservice.tests
 {
     /// <summary>
-    /// Jobs 1 to 6 through UploadUtility against the upload service stand-in, started per test on
+    /// Uploads through UploadUtility against the upload service stand-in, started per test on
     /// a free loopback port.
     /// </summary>
     public class UploadTests : IDisposable
