@@ -751,7 +751,7 @@ namespace pellenix.system.webservice.service
             RestfulServiceWrapper service = new RestfulServiceWrapper();
             service.ServiceCallCompleted += completedDelegate;
             UploadingCount +=1;
-            service.BeginServiceCall(uri, "PUT", null, MessageFormat.JSON, file);
+            service.BeginServiceCall(uri, HttpVerbTypes.PUT, null, MessageFormat.JSON, file);
         }
 
         private void UploadChunk(FileChunk chunk, EventHandler<ServiceCallCompletedEventArgs> completedDelegate)
@@ -811,7 +811,7 @@ namespace pellenix.system.webservice.service
             // on both success and error, so a slot is never leaked.
             UploadingCount+=1;
             chunk.StartUpload();
-            service.BeginServiceCall(uri, "PUT", new MemoryStream(data), MessageFormat.JSON, chunk);
+            service.BeginServiceCall(uri, HttpVerbTypes.PUT, new MemoryStream(data), MessageFormat.JSON, chunk);
         }
 
         private void FinalizeUpload(FileWrapper file, EventHandler<ServiceCallCompletedEventArgs> completedDelegate)
@@ -845,7 +845,7 @@ namespace pellenix.system.webservice.service
                     RestfulServiceWrapper service = new RestfulServiceWrapper();
                     service.ServiceCallCompleted += completedDelegate;
                     UploadingCount+=1;
-                    service.BeginServiceCall(uri, "PUT", null, MessageFormat.JSON, file);
+                    service.BeginServiceCall(uri, HttpVerbTypes.PUT, null, MessageFormat.JSON, file);
                 }
             }
         }
@@ -872,7 +872,7 @@ namespace pellenix.system.webservice.service
             }
             RestfulServiceWrapper service = new RestfulServiceWrapper();
             service.ServiceCallCompleted += completedDelegate;
-            service.BeginServiceCall(uri, "DELETE", null, MessageFormat.JSON, file);
+            service.BeginServiceCall(uri, HttpVerbTypes.DELETE, null, MessageFormat.JSON, file);
         }
 
         private void PublishUpload(FileWrapper file, EventHandler<ServiceCallCompletedEventArgs> completedDelegate)
@@ -895,7 +895,7 @@ namespace pellenix.system.webservice.service
             }
             RestfulServiceWrapper service = new RestfulServiceWrapper();
             service.ServiceCallCompleted += completedDelegate;
-            service.BeginServiceCall(uri, "PUT", null, MessageFormat.JSON, file);
+            service.BeginServiceCall(uri, HttpVerbTypes.PUT, null, MessageFormat.JSON, file);
         }
 
         private void InitiateFileUpload_Completed(object sender, ServiceCallCompletedEventArgs eventArg)
