@@ -958,8 +958,7 @@ namespace pellenix.system.webservice.service
                     return;
                 }
                 Int64 requestId = 0;
-                bool resParsed = Int64.TryParse(ret.Result.Data.MessageBody, out requestId);
-                if (!resParsed)
+                if (!Int64.TryParse(ret.Result.Data.MessageBody, out requestId))
                 {
                     errorMessage = string.Format("Could not initialize this upload.{0}Error:{1}", Environment.NewLine, "unexpected format returned.");
                     file.ErrorMessages.Add(errorMessage);
@@ -972,8 +971,7 @@ namespace pellenix.system.webservice.service
                 file.Key = requestId;
 
                 // continue uploading more chunks
-                FileChunk chunk = file.Chunks[0];
-                ChunkStack.Push(chunk);
+                ChunkStack.Push(file.Chunks[0]);
             }
         }
 
@@ -1045,8 +1043,7 @@ namespace pellenix.system.webservice.service
                     return;
                 }
                 UInt32 currCRC=0;
-                bool resParsed=UInt32.TryParse(ret.Result.Data.MessageBody, out currCRC);
-                if(!resParsed)
+                if (!UInt32.TryParse(ret.Result.Data.MessageBody, out currCRC))
                 {
                     errorMessage = string.Format("Could not upload chunk {0:n0} of {1:n0}.{2}{2}Error:{3}", chunk.ChunkNumber, chunk.File.Chunks.Count, Environment.NewLine, "unexpected format returned.");
                     chunk.UploadError = errorMessage;
@@ -1142,8 +1139,7 @@ namespace pellenix.system.webservice.service
                     return;
                 }
                 Int64 requestId = 0;
-                bool resParsed = Int64.TryParse(ret.Result.Data.MessageBody, out requestId);
-                if (!resParsed)
+                if (!Int64.TryParse(ret.Result.Data.MessageBody, out requestId))
                 {
                     errorMessage = string.Format("Could not finalize this upload.{0}Error:{1}", Environment.NewLine, "unexpected format returned.");
                     file.ErrorMessages.Add(errorMessage);
@@ -1230,8 +1226,7 @@ namespace pellenix.system.webservice.service
                     return;
                 }
                 Int64 requestId = 0;
-                bool resParsed = Int64.TryParse(ret.Result.Data.MessageBody, out requestId);
-                if (!resParsed)
+                if (!Int64.TryParse(ret.Result.Data.MessageBody, out requestId))
                 {
                     errorMessage = string.Format("Could not cancel this upload.{0}Error:{1}", Environment.NewLine, "unexpected format returned.");
                     file.ErrorMessages.Add(errorMessage);
@@ -1309,8 +1304,7 @@ namespace pellenix.system.webservice.service
                     return;
                 }
                 Int64 requestId = 0;
-                bool resParsed = Int64.TryParse(ret.Result.Data.MessageBody, out requestId);
-                if (!resParsed)
+                if (!Int64.TryParse(ret.Result.Data.MessageBody, out requestId))
                 {
                     errorMessage = string.Format("Could not initiate publishing process for this upload.{0}Error:{1}", Environment.NewLine, "unexpected format returned.");
                     file.ErrorMessages.Add(errorMessage);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Runtime.Serialization.Json;
+using pellenix.system.webservice.models;
 
 namespace pellenix.system.webservice.tunnel
 {
@@ -164,9 +165,7 @@ namespace pellenix.system.webservice.tunnel
             bool isSuccess = false;
             try
             {
-                pellenix.system.webservice.models.RESTResult tmpResult = Serialization.DeserializeFromJson<pellenix.system.webservice.models.RESTResult>(result);
-                
-                isSuccess = tmpResult.Result.Success;
+                isSuccess = Serialization.DeserializeFromJson<RESTResult>(result).Result.Success;
             }
             catch { }
             return !isSuccess;
