@@ -110,11 +110,12 @@ namespace pellenix.system.webservice.tests
         }
 
         [Fact]
-        public void AStreamAnsweredWithCreatedCompletesOnce()
+        public void AStreamAnsweredWithCreatedCompletesOnceWithTheBody()
         {
             ServiceCallCompletedEventArgs completion = Call((wrapper, state) => wrapper.BeginServiceCall(new Uri(m_baseUri + "?status=201"), "POST", new MemoryStream(new byte[] { 1 }), MessageFormat.JSON, state));
 
-            Assert.Equal("Created", completion.Error.Message);
+            Assert.Null(completion.Error);
+            Assert.Equal("POST||binary/octet-stream|01", completion.Result);
         }
 
         [Fact]

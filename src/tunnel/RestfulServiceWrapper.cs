@@ -207,25 +207,25 @@ namespace pellenix.system.webservice.tunnel
             Stream data = (Stream)context[1];
             Object state = context[2];
 
-            // Disposing dataToPost closes the caller's stream once it has been copied.
-            using (Stream dataToPost = data)
-            using (Stream requestStream = request.EndGetRequestStream(result))
-            {
-                Int32 bytesWritten = 0;
-                Byte[] buffer = new Byte[4096];
-
-                // The final pass writes zero bytes when Read returns 0, which ends the loop.
-                do
-                {
-                    bytesWritten = data.Read(buffer, 0, buffer.Length);
-
-                    requestStream.Write(buffer, 0, bytesWritten);
-                }
-                while (bytesWritten > 0);
-            }
-
             try
             {
+                // Disposing dataToPost closes the caller's stream once it has been copied.
+                using (Stream dataToPost = data)
+                using (Stream requestStream = request.EndGetRequestStream(result))
+                {
+                    Int32 bytesWritten = 0;
+                    Byte[] buffer = new Byte[4096];
+
+                    // The final pass writes zero bytes when Read returns 0, which ends the loop.
+                    do
+                    {
+                        bytesWritten = data.Read(buffer, 0, buffer.Length);
+
+                        requestStream.Write(buffer, 0, bytesWritten);
+                    }
+                    while (bytesWritten > 0);
+                }
+
                 request.BeginGetResponse(new AsyncCallback(this.WebRequest_GetResponseStreamCallback),
                     new Object[] { request, state });
             }
@@ -249,9 +249,9 @@ namespace pellenix.system.webservice.tunnel
             {
                 using (HttpWebResponse response = (HttpWebResponse)request.EndGetResponse(result))
                 {
-                    // A status other than 200 completes the call with this error alone; the body
-                    // is not read.
-                    if (response.StatusCode != HttpStatusCode.OK)
+                    // A status outside 2xx completes the call with this error alone; the body is
+                    // not read.
+                    if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
                     {
                         this.OnServiceCallCompleted(null,
                             new WebException(response.StatusDescription, WebExceptionStatus.UnknownError),
