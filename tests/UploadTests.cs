@@ -1,6 +1,7 @@
 #region
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -168,8 +169,23 @@ namespace pellenix.system.webservice.tests
                 }
             };
 
+            // The longest that another thread waits for the utility's lock while the upload runs.
+            long longestWait = 0;
+            Thread reader = new Thread(() =>
+            {
+                while (!m_completed.IsSet)
+                {
+                    Stopwatch watch = Stopwatch.StartNew();
+                    int count = m_utility.UploadingCount;
+                    longestWait = Math.Max(longestWait, watch.ElapsedMilliseconds);
+                }
+            });
+            reader.Start();
+
             Upload(BLOCK_FORMAT, CreateFile("many.bin", 100 * 1024));
 
+            reader.Join();
+            Assert.InRange(longestWait, 0, 400);
             Assert.Equal(new[] { "started many.bin", "canceling", "canceled" }, m_events);
             Assert.Contains(m_utility.Files[0].Key, m_service.Canceled);
             Assert.Empty(Directory.GetFiles(m_stored));

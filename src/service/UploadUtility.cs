@@ -573,6 +573,7 @@ namespace pellenix.system.webservice.service
                 {
                     return;
                 }
+                IsUploading = true;
             }
             // if no data to upload, we're done already; stop now
             if (UploadData.Count == 0)
@@ -634,7 +635,7 @@ namespace pellenix.system.webservice.service
             DateTime reportTime = DateTime.UtcNow;
             // Main scheduling loop, run on the worker thread. Each pass does three things while
             // holding m_syncLock: it handles a cancel, detects completion, or starts at most one
-            // new request. It then reports progress and sleeps.
+            // new request. It then reports progress and waits with m_syncLock released.
             while (true)
             {
                 lock (m_syncLock)
@@ -660,7 +661,7 @@ namespace pellenix.system.webservice.service
                             break;
                         }
                         // wait until more data can be cleaned up
-                        Thread.Sleep(500);
+                        Monitor.Wait(m_syncLock, 500);
                         continue;
                     }
                     // wrap up if uploading is complete
@@ -722,7 +723,7 @@ namespace pellenix.system.webservice.service
                         ReportProgress(true);
                     }
                     // wait until more chunks can start being uploaded
-                    Thread.Sleep(progressReportFrequency);
+                    Monitor.Wait(m_syncLock, progressReportFrequency);
                 }
             }
         }
@@ -746,7 +747,7 @@ namespace pellenix.system.webservice.service
                 uriFormatString = ReplaceUriVariable(uriFormatString, "fileSize", file.File.Length);
                 uriFormatString = ReplaceUriVariable(uriFormatString, "blockSize", MaxUploadSize);
                 uriFormatString = ReplaceUriVariable(uriFormatString, "resultFormat", "json"); 
-                uri = new Uri(uriFormatString, m_uploadUri.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative);
+                uri = new Uri(uriFormatString, m_initiateUri.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative);
             }
             RestfulServiceWrapper service = new RestfulServiceWrapper();
             service.ServiceCallCompleted += completedDelegate;
@@ -839,7 +840,7 @@ namespace pellenix.system.webservice.service
                     uriFormatString = ReplaceUriVariable(uriFormatString, "requestID", file.Key); 
                     uriFormatString = ReplaceUriVariable(uriFormatString, "fullCRC", file.CurrCRC); 
                     uriFormatString = ReplaceUriVariable(uriFormatString, "resultFormat", "json");
-                    uri = new Uri(uriFormatString, m_uploadUri.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative);
+                    uri = new Uri(uriFormatString, m_finalizeUri.IsAbsoluteUri ? UriKind.Absolute : UriKind.Relative);
                 }
                 {
                     RestfulServiceWrapper service = new RestfulServiceWrapper();
