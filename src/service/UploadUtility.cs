@@ -631,7 +631,6 @@ namespace pellenix.system.webservice.service
             // the default 20 ms step.
             int progressReportFrequency = IsApproximatingProgress ? ProgressReportingFrequency : DEFAULT_PROGRESSFREQ;
             // perform typical uploading
-            IsUploading = true;
             DateTime reportTime = DateTime.UtcNow;
             // Main scheduling loop, run on the worker thread. Each pass does three things while
             // holding m_syncLock: it handles a cancel, detects completion, or starts at most one
